@@ -6,8 +6,8 @@ cd "$(dirname "$0")/.."
 dotnet build src/Valnoro.csproj -nologo -v q >/tmp/valnoro-build.log 2>&1 || { cat /tmp/valnoro-build.log; echo "0 passed, 1 failed"; exit 1; }
 EXE=$PWD/src/bin/Debug/net48/Valnoro.exe
 WORK=$(mktemp -d)
-export MONO_IOMAP=all HOME=$WORK/home TMPDIR=$WORK/tmp VALNORO_DATA_DIR=$WORK/data
-mkdir -p "$HOME" "$TMPDIR"
+export MONO_IOMAP=all HOME=$WORK/home TMPDIR=$WORK/tmp VALNORO_DATA_DIR=$WORK/data WINSPOOL_DIR=$WORK/spool
+mkdir -p "$HOME" "$TMPDIR" "$WINSPOOL_DIR/Etiket"
 passed=0 failed=0 pids=()
 
 valnoro() { mono "$EXE" "$@"; }
@@ -46,7 +46,28 @@ supervise_and_shutdown() {
   valnoro --shutdown; until_ok 5 gone "$first" || fail "still running after shutdown"
 }
 
+raw_print() {
+  head -c 4096 /dev/urandom > "$WORK/label.bin"
+  valnoro --raw-print Etiket "$WORK/label.bin" || fail "exit $?" || return 1
+  valnoro --raw-print Etiket "$WORK/label.bin" || fail "second: exit $?" || return 1
+  [ "$(ls "$WINSPOOL_DIR/Etiket" | wc -l)" = 2 ] || fail "$(ls "$WINSPOOL_DIR/Etiket")" || return 1
+  for f in "$WINSPOOL_DIR"/Etiket/*; do cmp -s "$f" "$WORK/label.bin" || fail "$f differs" || return 1; done
+  rm -f "$WINSPOOL_DIR"/Etiket/*
+}
+
+raw_print_errors() {
+  local out
+  out=$(valnoro --raw-print Yok "$WORK/label.bin" 2>&1) && fail "missing printer passed" && return 1
+  [ "$out" = "Invalid printer name" ] || fail "$out" || return 1
+  for args in "Etiket $WORK/none.bin" "Etiket" "Etiket $WORK/label.bin extra"; do
+    out=$(valnoro --raw-print $args 2>&1) && fail "$args passed" && return 1
+    [ "$out" = "Ham yazdırma parametresi geçersiz." ] || fail "$args: $out" || return 1
+  done
+}
+
 run self_test
 run supervise_and_shutdown
+run raw_print
+run raw_print_errors
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]
