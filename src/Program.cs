@@ -224,6 +224,7 @@ namespace Valnoro.Windows
             info.WorkingDirectory = Path.Combine(runtime, worker);
             info.UseShellExecute = false; info.CreateNoWindow = true; info.WindowStyle = ProcessWindowStyle.Hidden;
             info.RedirectStandardOutput = true; info.RedirectStandardError = true;
+            info.StandardOutputEncoding = Encoding.UTF8; info.StandardErrorEncoding = Encoding.UTF8;
             // Credentials reach the workers only through environment variables of the child
             // process.
             info.EnvironmentVariables["VALNORO_EPOSTA"] = credentials.Item1;

@@ -1,14 +1,23 @@
 #!/usr/bin/env bash
-# Builds Valnoro and runs it as a user does: each mode through the built exe under Mono. Every test
-# starts and stops what it needs. The last line is "N passed, N failed".
+# Builds Valnoro and runs it as a user does: each mode through the built exe under Mono, the setup
+# dialog under Xvfb through xdotool, the workers against the Valnoro stand-in. The script starts and
+# stops all of these itself. The last line is "N passed, N failed".
 set -u
 cd "$(dirname "$0")/.."
 dotnet build src/Valnoro.csproj -nologo -v q >/tmp/valnoro-build.log 2>&1 || { cat /tmp/valnoro-build.log; echo "0 passed, 1 failed"; exit 1; }
 EXE=$PWD/src/bin/Debug/net48/Valnoro.exe
 WORK=$(mktemp -d)
 export MONO_IOMAP=all HOME=$WORK/home TMPDIR=$WORK/tmp VALNORO_DATA_DIR=$WORK/data WINSPOOL_DIR=$WORK/spool
-mkdir -p "$HOME" "$TMPDIR" "$WINSPOOL_DIR/Etiket"
 passed=0 failed=0 pids=()
+mkdir -p "$HOME" "$TMPDIR" "$WINSPOOL_DIR/Etiket" "$WORK/bin"
+# xdg-open only records the address the program opens.
+printf '#!/bin/sh\necho "$@" >> %s/opened\n' "$WORK" > "$WORK/bin/xdg-open"; chmod +x "$WORK/bin/xdg-open"
+export PATH=$WORK/bin:$PATH
+PORT=$((20000 + RANDOM % 20000)) EPOSTA=ali@ornek.com SIFRE=gizli-1
+export VALNORO_SUNUCU=http://127.0.0.1:$PORT
+Xvfb -displayfd 3 -screen 0 1024x768x24 3>"$WORK/display" 2>/dev/null & pids+=($!)
+node stubs/valnoro-server.js $PORT $EPOSTA $SIFRE >/dev/null & pids+=($!)
+passed=0 failed=0
 
 valnoro() { mono "$EXE" "$@"; }
 fail() { echo "  $*"; return 1; }
@@ -23,6 +32,32 @@ cleanup() {
   rm -rf "$WORK"
 }
 trap cleanup EXIT
+until_ok 10 test -s "$WORK/display" && export DISPLAY=:$(cat "$WORK/display")
+ANAHTAR=$(until_ok 10 curl -sf -X POST "$VALNORO_SUNUCU/api/giris" -d "{\"eposta\":\"$EPOSTA\",\"sifre\":\"$SIFRE\"}" | sed 's/.*"anahtar":"\([0-9a-f]*\)".*/\1/')
+api() { curl -s -X "$1" "$VALNORO_SUNUCU$2" -H "Authorization: Bearer $ANAHTAR" ${3:+-d "$3"}; }
+# Prints the durum of item $2 of queue $1.
+durum() { api GET "/api/$1" | node -e "console.log(JSON.parse(require('fs').readFileSync(0))[$2 - 1].durum)"; }
+logs() { cat "$VALNORO_DATA_DIR"/logs/$1.log 2>/dev/null; }
+ready_count() { logs "$1" | grep -c "Kuyruk izleniyor"; }
+credentials() { md5sum 2>/dev/null < "$VALNORO_DATA_DIR/state/credentials.bin"; }
+
+# Starts the setup dialog, types the e-mail and the password and presses the button.
+dialog() {
+  mono "$EXE" & dialog_pid=$!; pids+=("$dialog_pid")
+  until_ok 20 xdotool search --name "^Valnoro Kurulum$" >/dev/null || return 1
+  sleep 1; xdotool type "$1"; xdotool key Tab; [ -z "${2:-}" ] || xdotool type "$2"; xdotool key Return
+}
+# Waits up to $1 seconds for the dialog's answer, closes it and prints "ok" or "hata".
+answer() {
+  local end=$((SECONDS + $1)) result=none
+  while [ $SECONDS -lt $end ] && [ $result = none ]; do
+    if xdotool search --name "^Kurulum tamamlanamad" >/dev/null; then result=hata
+    elif [ "$(xdotool search --name "^Valnoro Kurulum$" | wc -l)" -ge 2 ]; then result=ok
+    else sleep 0.3; fi
+  done
+  xdotool key Return; echo $result
+}
+end_dialog() { kill "$dialog_pid" 2>/dev/null; wait "$dialog_pid" 2>/dev/null; }
 run() { if "$1"; then passed=$((passed + 1)); echo "ok   $1"; else failed=$((failed + 1)); echo "FAIL $1"; fi; }
 
 self_test() {
@@ -65,9 +100,74 @@ raw_print_errors() {
   done
 }
 
+dialog_rejects_bad_input() {
+  for input in "ali-ornek.com x" "$EPOSTA"; do
+    dialog $input; local got; got=$(answer 20); end_dialog
+    [ "$got" = hata ] || fail "$input: $got" || return 1
+  done
+  [ -z "$(credentials)" ] || fail "a login was saved" || return 1
+  [ -z "$(supervisor_pid)" ] || fail "a supervisor started"
+}
+
+# LANG=C: the workers' UTF-8 output must still be read as UTF-8, or the failure is only a timeout.
+wrong_password_without_login() {
+  LANG=C LC_ALL=C dialog $EPOSTA yanlis; local got; got=$(answer 30); end_dialog
+  [ "$got" = hata ] || fail "answer: $got" || return 1
+  [ -z "$(credentials)" ] || fail "the wrong login stayed saved"
+}
+
+good_login() {
+  dialog $EPOSTA $SIFRE; local got; got=$(answer 60)
+  [ "$got" = ok ] || fail "answer: $got" || return 1
+  until_ok 10 gone "$dialog_pid" || fail "dialog still open" || return 1
+  wait "$dialog_pid" || fail "dialog exit $?" || return 1
+  [ "$(ready_count print-worker)" = 1 ] && [ "$(ready_count wa-worker)" = 1 ] || fail "logs: $(logs '*')" || return 1
+  grep -qx "https://valnoro.example" "$WORK/opened" || fail "opened: $(cat "$WORK/opened")" || return 1
+  alive "$(supervisor_pid)" || fail "no supervisor"
+}
+
+print_jobs() {
+  printf '^XA^FDEtiket\0\377^XZ' > "$WORK/label.zpl"
+  local veri; veri=$(base64 -w0 "$WORK/label.zpl")
+  api POST /api/yazdirma "{\"yazici\":\"Etiket\",\"veri\":\"$veri\"}" >/dev/null
+  api POST /api/yazdirma "{\"yazici\":\"Yok\",\"veri\":\"$veri\"}" >/dev/null
+  until_ok 20 eval '[ "$(durum yazdirma 2)" != bekliyor ]'
+  [ "$(durum yazdirma 1)" = yazdirildi ] || fail "job 1: $(api GET /api/yazdirma)" || return 1
+  cmp -s "$WORK/label.zpl" "$WINSPOOL_DIR/Etiket/1.prn" || fail "printed bytes differ" || return 1
+  api GET /api/yazdirma | grep -q '"id":2,"durum":"hata","hata":"Invalid printer name"' || fail "job 2: $(api GET /api/yazdirma)"
+}
+
+workers_restart() {
+  local worker; worker=$(pgrep -P "$(supervisor_pid)" -f print-worker) || fail "no print worker" || return 1
+  kill "$worker"
+  until_ok 20 eval '[ "$(ready_count print-worker)$(ready_count wa-worker)" = 22 ]' || fail "logs: $(logs '*')"
+}
+
+wrong_password_keeps_login() {
+  local before; before=$(credentials)
+  LANG=C LC_ALL=C dialog $EPOSTA yanlis; local got; got=$(answer 30); end_dialog
+  [ "$got" = hata ] || fail "answer: $got" || return 1
+  [ "$(credentials)" = "$before" ] || fail "the saved login changed" || return 1
+  until_ok 20 eval '[ "$(logs print-worker | tail -n 1 | grep -c "Kuyruk izleniyor")$(logs wa-worker | tail -n 1 | grep -c "Kuyruk izleniyor")" = 11 ]' || fail "workers did not come back: $(logs '*')"
+}
+
+shutdown_stops_workers() {
+  local supervisor workers; supervisor=$(supervisor_pid); workers=$(pgrep -P "$supervisor")
+  valnoro --shutdown
+  until_ok 10 gone "$supervisor" || fail "supervisor still running" || return 1
+  for w in $workers; do until_ok 5 gone "$w" || fail "worker $w still running" || return 1; done
+}
+
 run self_test
 run supervise_and_shutdown
 run raw_print
 run raw_print_errors
+run dialog_rejects_bad_input
+run wrong_password_without_login
+run good_login
+run print_jobs
+run workers_restart
+run wrong_password_keeps_login
+run shutdown_stops_workers
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]
