@@ -116,14 +116,23 @@ wrong_password_without_login() {
   [ -z "$(credentials)" ] || fail "the wrong login stayed saved"
 }
 
+# Runs the setup dialog with the good login through to its success box and closes that.
+setup_ok() { dialog $EPOSTA $SIFRE && [ "$(answer 60)" = ok ] && until_ok 10 gone "$dialog_pid"; }
+
 good_login() {
-  dialog $EPOSTA $SIFRE; local got; got=$(answer 60)
-  [ "$got" = ok ] || fail "answer: $got" || return 1
-  until_ok 10 gone "$dialog_pid" || fail "dialog still open" || return 1
+  setup_ok || fail "no success box" || return 1
   wait "$dialog_pid" || fail "dialog exit $?" || return 1
   [ "$(ready_count print-worker)" = 1 ] && [ "$(ready_count wa-worker)" = 1 ] || fail "logs: $(logs '*')" || return 1
   grep -qx "https://valnoro.example" "$WORK/opened" || fail "opened: $(cat "$WORK/opened")" || return 1
   alive "$(supervisor_pid)" || fail "no supervisor"
+}
+
+whatsapp_waits_for_qr() {
+  api POST /api/whatsapp '{"telefon":"905551112233","metin":"Siparişiniz hazır"}' >/dev/null
+  until_ok 10 eval 'api GET /api/whatsapp/qr | grep -q "\"qr\":\"2@"' || fail "no QR: $(api GET /api/whatsapp/qr)" || return 1
+  sleep 3
+  [ "$(durum whatsapp 1)" = bekliyor ] || fail "message: $(api GET /api/whatsapp)" || return 1
+  [ ! -e "$VALNORO_DATA_DIR/state/wa-oturum" ] || fail "a session folder without a link"
 }
 
 print_jobs() {
@@ -148,7 +157,7 @@ wrong_password_keeps_login() {
   LANG=C LC_ALL=C dialog $EPOSTA yanlis; local got; got=$(answer 30); end_dialog
   [ "$got" = hata ] || fail "answer: $got" || return 1
   [ "$(credentials)" = "$before" ] || fail "the saved login changed" || return 1
-  until_ok 20 eval '[ "$(logs print-worker | tail -n 1 | grep -c "Kuyruk izleniyor")$(logs wa-worker | tail -n 1 | grep -c "Kuyruk izleniyor")" = 11 ]' || fail "workers did not come back: $(logs '*')"
+  until_ok 20 eval 'logs print-worker | sed "0,/Giriş yapılamadı/d" | grep -q "Kuyruk izleniyor" && logs wa-worker | sed "0,/Giriş yapılamadı/d" | grep -q "Kuyruk izleniyor"' || fail "workers did not come back: $(logs '*')"
 }
 
 shutdown_stops_workers() {
@@ -158,6 +167,22 @@ shutdown_stops_workers() {
   for w in $workers; do until_ok 5 gone "$w" || fail "worker $w still running" || return 1; done
 }
 
+# The phone scans the QR: the link opens and the waiting message goes out.
+whatsapp_link_and_send() {
+  WHATSAPP_TELEFON=905551112233 setup_ok || fail "no success box" || return 1
+  until_ok 15 eval '[ "$(durum whatsapp 1)" = gonderildi ]' || fail "message: $(api GET /api/whatsapp)" || return 1
+  grep -qx '{"jid":"905551112233@s.whatsapp.net","text":"Siparişiniz hazır"}' "$VALNORO_DATA_DIR/state/wa-oturum/giden.jsonl" || fail "sent: $(cat "$VALNORO_DATA_DIR/state/wa-oturum/giden.jsonl")"
+}
+
+whatsapp_session_reused() {
+  local qr; qr=$(api GET /api/whatsapp/qr)
+  valnoro --shutdown; until_ok 10 eval '! supervisor_pid >/dev/null'
+  setup_ok || fail "no success box" || return 1
+  api POST /api/whatsapp '{"telefon":"905551112233","metin":"Kargoya verildi"}' >/dev/null
+  until_ok 15 eval '[ "$(durum whatsapp 2)" = gonderildi ]' || fail "message: $(api GET /api/whatsapp)" || return 1
+  [ "$(api GET /api/whatsapp/qr)" = "$qr" ] || fail "a new QR was shown"
+}
+
 run self_test
 run supervise_and_shutdown
 run raw_print
@@ -165,9 +190,12 @@ run raw_print_errors
 run dialog_rejects_bad_input
 run wrong_password_without_login
 run good_login
+run whatsapp_waits_for_qr
 run print_jobs
 run workers_restart
 run wrong_password_keeps_login
 run shutdown_stops_workers
+run whatsapp_link_and_send
+run whatsapp_session_reused
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]

@@ -8,10 +8,11 @@ async function istek(yontem, yol, govde) {
   return yanit.json();
 }
 
-// Logs in with the customer's login, then hands each waiting item of the queue to isle every two
-// seconds. A refused login ends the process with the line the setup dialog looks for; any other
-// failure ends it too, and the supervisor restarts both workers.
-function izle(kuyruk, isle) {
+// Logs in with the customer's login, runs basla, then every two seconds hands each waiting item of the
+// queue to isle and reports the durum it returns, or "hata" with the reason it throws; an item it
+// returns nothing for stays waiting. A refused login ends the process with the line the setup dialog
+// looks for; any other failure ends it too, and the supervisor restarts both workers.
+function izle(kuyruk, isle, basla) {
   (async () => {
     try {
       ({ anahtar } = await istek('POST', '/api/giris', { eposta: process.env.VALNORO_EPOSTA, sifre: process.env.VALNORO_SIFRE }));
@@ -21,8 +22,15 @@ function izle(kuyruk, isle) {
       process.exit(2);
     }
     console.log('Kuyruk izleniyor: ' + kuyruk);
+    if (basla) await basla();
     for (;;) {
-      for (const kayit of await istek('GET', kuyruk)) if (kayit.durum === 'bekliyor') await isle(kayit);
+      for (const kayit of await istek('GET', kuyruk)) {
+        if (kayit.durum !== 'bekliyor') continue;
+        const sonuc = await isle(kayit).catch(hata => ({ durum: 'hata', hata: hata.message }));
+        if (!sonuc) continue;
+        console.log(kuyruk + '/' + kayit.id + ': ' + sonuc.durum + (sonuc.hata ? ' (' + sonuc.hata + ')' : ''));
+        await istek('POST', kuyruk + '/' + kayit.id, sonuc);
+      }
       await new Promise(coz => setTimeout(coz, 2000));
     }
   })().catch(hata => { console.error('Hata: ' + hata.message); process.exit(1); });

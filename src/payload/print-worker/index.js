@@ -1,10 +1,10 @@
 // Prints each waiting job of the customer's Valnoro print queue: its bytes go to the job's printer as
-// one RAW spooler job through `Valnoro.exe --raw-print`, and the result goes back to Valnoro.
+// one RAW spooler job through `Valnoro.exe --raw-print`.
 const fs = require('fs');
 const os = require('os');
 const path = require('path');
 const { execFile } = require('child_process');
-const { istek, izle } = require('../config');
+const { izle } = require('../config');
 
 // Resolves when the program exits 0; otherwise rejects with the program's own error text.
 function calistir(dosya, argumanlar) {
@@ -22,11 +22,7 @@ async function yazdir(is) {
   try {
     fs.writeFileSync(dosya, Buffer.from(is.veri || '', 'base64'));
     await hamYazdir(is.yazici, dosya);
-    await istek('POST', '/api/yazdirma/' + is.id, { durum: 'yazdirildi' });
-    console.log('İş ' + is.id + ' yazdırıldı: ' + is.yazici);
-  } catch (hata) {
-    console.log('İş ' + is.id + ' yazdırılamadı: ' + hata.message);
-    await istek('POST', '/api/yazdirma/' + is.id, { durum: 'hata', hata: hata.message });
+    return { durum: 'yazdirildi' };
   } finally {
     fs.rmSync(dosya, { force: true });
   }
