@@ -183,6 +183,25 @@ whatsapp_session_reused() {
   [ "$(api GET /api/whatsapp/qr)" = "$qr" ] || fail "a new QR was shown"
 }
 
+html_job_without_browser() {
+  api POST /api/yazdirma '{"yazici":"Etiket","html":"<h1>Sipariş 42</h1>"}' >/dev/null
+  api POST /api/yazdirma "{\"yazici\":\"Etiket\",\"veri\":\"$(base64 -w0 "$WORK/label.zpl")\"}" >/dev/null
+  until_ok 20 eval '[ "$(durum yazdirma 4)" = yazdirildi ]' || fail "the worker stopped: $(api GET /api/yazdirma)" || return 1
+  api GET /api/yazdirma | grep -q '"id":3,"durum":"hata","hata":"HTML yazdırmak için Chrome, Edge veya Chromium bulunamadı."' || fail "job 3: $(api GET /api/yazdirma)"
+}
+
+# Debian's chromium, registered where FindBrowser looks (Mono keeps the registry under ~/.mono).
+html_job_with_browser() {
+  local key="$HOME/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/app paths/chromium.exe"
+  mkdir -p "$key"; printf '<values>\n<value name="" type="string">%s</value>\n</values>\n' "$(command -v chromium)" > "$key/values.xml"
+  kill "$(pgrep -P "$(supervisor_pid)" -f print-worker)"
+  until_ok 20 eval '[ "$(ready_count print-worker)" = 2 ]' || fail "no restart: $(logs print-worker)" || return 1
+  api POST /api/yazdirma '{"yazici":"Etiket","html":"<h1>Sipariş 42</h1>"}' >/dev/null
+  until_ok 30 eval '[ "$(durum yazdirma 5)" != bekliyor ]'
+  [ "$(durum yazdirma 5)" = yazdirildi ] || fail "job 5: $(api GET /api/yazdirma)" || return 1
+  [ "$(head -c 4 "$WINSPOOL_DIR/Etiket/3.prn")" = %PDF ] || fail "printed: $(head -c 20 "$WINSPOOL_DIR/Etiket/3.prn")"
+}
+
 run self_test
 run supervise_and_shutdown
 run raw_print
@@ -197,5 +216,7 @@ run wrong_password_keeps_login
 run shutdown_stops_workers
 run whatsapp_link_and_send
 run whatsapp_session_reused
+run html_job_without_browser
+run html_job_with_browser
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]
