@@ -97,7 +97,7 @@ namespace Valnoro.Windows
         /// <summary>Mono cannot open a URL through the shell, so a URL goes to xdg-open.</summary>
         public static new System.Diagnostics.Process Start(string fileName)
         {
-            return Uri.IsWellFormedUriString(fileName, UriKind.Absolute) ? System.Diagnostics.Process.Start("xdg-open", "\"" + fileName + "\"") : System.Diagnostics.Process.Start(fileName);
+            return fileName.Contains("://") ? System.Diagnostics.Process.Start("xdg-open", "\"" + fileName + "\"") : System.Diagnostics.Process.Start(fileName);
         }
     }
 }

@@ -36,4 +36,4 @@ function izle(kuyruk, isle, basla) {
   })().catch(hata => { console.error('Hata: ' + hata.message); process.exit(1); });
 }
 
-module.exports = { sunucu, istek, izle };
+module.exports = { istek, izle };
