@@ -17,7 +17,6 @@ PORT=$((20000 + RANDOM % 20000)) EPOSTA=ali@ornek.com SIFRE=gizli-1
 export VALNORO_SUNUCU=http://127.0.0.1:$PORT
 Xvfb -displayfd 3 -screen 0 1024x768x24 3>"$WORK/display" 2>/dev/null & pids+=($!)
 node stubs/valnoro-server.js $PORT $EPOSTA $SIFRE >/dev/null & pids+=($!)
-passed=0 failed=0
 
 valnoro() { mono "$EXE" "$@"; }
 fail() { echo "  $*"; return 1; }
