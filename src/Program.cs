@@ -111,8 +111,8 @@ namespace Valnoro.Windows
             Directory.CreateDirectory(runtimes);
             // Extraction goes into a uniquely named staging folder and is moved into place only
             // after the manifest checks pass. A crash or failed check therefore never leaves a
-            // half-filled versioned folder, and line 103 trusts an existing folder only after
-            // checking it again.
+            // half-filled versioned folder, and the existing-folder check above trusts a folder
+            // only after checking it again.
             string staging = Path.Combine(runtimes, ".stage-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(staging);
             try
@@ -142,8 +142,8 @@ namespace Valnoro.Windows
                     }
                 }
                 VerifyManifest(staging);
-                // If another process created the target between the check on line 103 and this
-                // move, the move throws. The finally block still removes the staging folder.
+                // If another process created the target between the existing-folder check above
+                // and this move, the move throws. The finally block still removes the staging folder.
                 Directory.Move(staging, target);
             }
             finally { if (Directory.Exists(staging)) Directory.Delete(staging, true); }
