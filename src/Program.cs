@@ -246,7 +246,7 @@ namespace Valnoro.Windows
         private static string FindBrowser()
         {
             string[] executables = new[] { "chrome.exe", "msedge.exe", "chromium.exe" };
-            RegistryKey[] roots = new[] { Microsoft.Win32.Registry.CurrentUser, Microsoft.Win32.Registry.LocalMachine };
+            RegistryKey[] roots = new[] { Registry.CurrentUser, Registry.LocalMachine };
             foreach (RegistryKey root in roots)
             {
                 foreach (string executable in executables)
